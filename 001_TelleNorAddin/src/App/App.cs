@@ -178,7 +178,7 @@ namespace TelleNor.Addin.App
             {
                 // A resource already present for this release is skipped, so each one is upgraded
                 // at most once.
-                if (layout.Locate(relative).Present)
+                if (layout.Locate(relative).WasResolved)
                 {
                     continue;
                 }

@@ -135,7 +135,7 @@ public sealed class DimensionBuilder
         var mask = AnchorPlanner.AnchorableMask(values, chain.Datums);
         var plan = AnchorPlanner.Plan(faceSet, values, mask);
         if (plan is null) return null;
-        var placed = AnchorPlanner.Resolve(values, mask, plan.Value.Coords, plan.Value.Indices);
+        var placed = AnchorPlanner.Resolve(values, mask, plan.Value.Shift, plan.Value.Hits);
         if (placed.Count < 2) return null;
 
         var created = new List<DetailCurve>();
@@ -155,7 +155,7 @@ public sealed class DimensionBuilder
         // Regenerate so the new helper curves have resolvable references before the dimension is
         // created.
         Doc.Regenerate();
-        var dimension = NewDimension(view, chain, placed.First().Coordinate, placed.Last().Coordinate, references);
+        var dimension = NewDimension(view, chain, placed.First().Pos, placed.Last().Pos, references);
         // On failure only the helpers made in this call are deleted and their cache entries
         // removed, so later lookups don't return deleted curves.
         if (dimension is null)

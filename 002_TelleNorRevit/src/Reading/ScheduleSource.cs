@@ -43,7 +43,7 @@ public static class ScheduleSource
         // an empty string.
         return ScheduleListRules.Distinct(
                 schedules.Select(i => (i.UniqueId, i.Name, Signature: signatures.TryGetValue(i.UniqueId, out var signature) ? signature : "")))
-            .Select(i => new Info(i.UniqueId, i.Name))
+            .Select(i => new Info(i.Id, i.Name))
             .ToList();
     }
 

@@ -7,7 +7,7 @@ namespace TelleNor.Core.Selection
 {
     public readonly struct ScheduleSortValue
     {
-        public ScheduleSortValue(string text,double?number){Text=text??"";Number=number;}
+        public ScheduleSortValue(string text,double?number=null){Text=text??"";Number=number;}
         public string Text{get;}
         public double? Number{get;}
         /// <summary>

@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Text.Json.Nodes;
+using TelleNor.Core.Filters;
 using TelleNor.Core.Serialization;
 using TelleNor.Core.Setups;
 namespace TelleNor.Core.Selection;

@@ -25,7 +25,7 @@ namespace TelleNor.Core.Serialization
             => node != null && int.TryParse(Text(node), NumberStyles.Integer, CultureInfo.InvariantCulture, out int v) ? v : fallback;
         public static double Number(JsonNode? node, double fallback)
             => node != null && double.TryParse(Text(node), NumberStyles.Float, CultureInfo.InvariantCulture, out double v) && !double.IsInfinity(v) && !double.IsNaN(v) ? v : fallback;
-        public static bool Boolean(JsonNode? node, bool fallback)
+        public static bool Boolean(JsonNode? node, bool fallback = false)
         {
             if (node == null) return fallback;
             string t = Text(node).Trim().ToLowerInvariant();
