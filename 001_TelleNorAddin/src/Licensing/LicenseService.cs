@@ -83,7 +83,7 @@ public static class LicenseService
             DeviceHash(),
             ReleaseDate(),
             entitlement: new HttpEntitlementChecker(Entitlement.Value, "YOUR_APP_STORE_PRODUCT_ID"),
-            pendingStore: new PendingAutodeskStore(PendingAutodeskStore.DefaultPath(), new DpapiProtector()));
+            pending: new PendingAutodeskStore(PendingAutodeskStore.DefaultPath(), new DpapiProtector()));
     }
 
     /// <summary>Startup-scoped: resolve a deferred Autodesk capture without a user command.</summary>

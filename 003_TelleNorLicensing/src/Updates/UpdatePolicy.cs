@@ -196,7 +196,7 @@ namespace TelleNor.Licensing.Updates
             {
                 return new UpdateNotice
                 {
-                    Kind = UpdateKind.RenewUpdates,
+                    Kind = UpdateKind.RenewalBlocked,
                     Release = release,
                     UpdatesEnded = claims.UpdatesUntil,
                     ToAppStore = fromAutodesk,

@@ -215,7 +215,7 @@ namespace TelleNor.Addin.Windows.License
                 var date = claims.Plan == "perpetual"
                     ? BrandStrings.Format("license_updates_until",
                         claims.UpdatesUntil.HasValue ? Date(claims.UpdatesUntil.Value) : "-")
-                    : _status.State == LicenseState.Renewing
+                    : _status.State == LicenseState.Grace
                         ? BrandStrings.Format("license_grace_until", Date(claims.ExpiresAt.AddDays(7)))
                         // a subscription shows its paid time when that runs past the expiry
                         : BrandStrings.Format("license_valid_until", Date(PaidOrExpiry(claims)));
