@@ -325,7 +325,7 @@ public sealed class LegendComponentPlacer
 
     public string LastBaseNote { get; private set; }
 
-    public bool AlignToSillLine(Element element, View view, double desiredLeft, double refLevelY, FamilySymbol symbol, FamilyInstance source)
+    public bool AlignToSillLine(Element element, View view, double desiredLeft, double refLevelY, FamilySymbol symbol, FamilyInstance? source = null)
     {
         TelleNor.Core.Geometry.Box2? bbox = LegendGeometry.Bbox(element, view);
         TelleNor.Core.Geometry.Box2? visible = LegendGeometry.VisibleBox(element, view);

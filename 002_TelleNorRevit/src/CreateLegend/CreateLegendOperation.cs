@@ -17,6 +17,7 @@ using TelleNor.Revit.Reading;
 using TelleNor.Revit.Resources;
 using TelleNor.Revit.Styles;
 using ApplicationException = Autodesk.Revit.Exceptions.ApplicationException;
+using Units = TelleNor.Core.Geometry.Units;
 
 namespace TelleNor.Revit.CreateLegend;
 
@@ -794,7 +795,7 @@ public sealed class CreateLegendOperation
                     DimsByComponent[componentId] = ViewElementIds()
                         .Where(x => !before.Contains(x)).OrderBy(x => x).ToList();
                 }
-                Result.DimensionsCreated += result.CreatedCount;
+                Result.DimensionsCreated += result.Count;
                 foreach (var warning in result.Warnings)
                 {
                     Result.Warnings.Add(("dimension_" + warning, item.Label));

@@ -5,7 +5,6 @@ using TelleNor.Core.Dimensions;
 using TelleNor.Core.Diagnostics;
 using TelleNor.Core.Geometry;
 using TelleNor.Core.Layout;
-using TelleNor.Core.Loc;
 using TelleNor.Core.Preview;
 using TelleNor.Core.ReferenceLines;
 using TelleNor.Core.Titles;
@@ -79,14 +78,14 @@ public sealed class SeedPreviewEngine
     private FamilyInstance Sample(long symbolId)
     {
         // The instance index is built lazily and shared by Sample and HasHostedInstance.
-        _index ??= new PlacedInstanceIndex(_context);
+        _index ??= new PlacedInstanceIndex(_context, false);
         return _index.Sample(symbolId);
     }
 
     /// <summary>Whether any placed instance of the symbol is hosted.</summary>
     private bool HasHostedInstance(FamilySymbol symbol)
     {
-        _index ??= new PlacedInstanceIndex(_context);
+        _index ??= new PlacedInstanceIndex(_context, false);
         return _index.Instances(Id(symbol)).Any(i => i.Host is not null);
     }
 

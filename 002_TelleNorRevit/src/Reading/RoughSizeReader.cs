@@ -19,10 +19,10 @@ public sealed class RoughSizeReader
  /// Type parameters win over instance parameters; the instance is only read when the type gives no
  /// positive length.
  /// </summary>
- public double? Width(FamilySymbol symbol,FamilyInstance instance) =>Length(symbol,WidthNames,new[]{"DOOR_WIDTH","WINDOW_WIDTH"})??Length(instance,WidthNames,new[]{"DOOR_WIDTH","WINDOW_WIDTH"});
- public double? Height(FamilySymbol symbol,FamilyInstance instance) =>Length(symbol,HeightNames,new[]{"DOOR_HEIGHT","WINDOW_HEIGHT"})??Length(instance,HeightNames,new[]{"DOOR_HEIGHT","WINDOW_HEIGHT"});
- public double? RoughWidth(FamilySymbol symbol,FamilyInstance instance) =>Length(symbol,RoughWidthNames,RoughWidthBips,true)??Length(instance,RoughWidthNames,RoughWidthBips,true);
- public double? RoughHeight(FamilySymbol symbol,FamilyInstance instance) =>Length(symbol,RoughHeightNames,RoughHeightBips,true)??Length(instance,RoughHeightNames,RoughHeightBips,true);
+ public double? Width(FamilySymbol symbol,FamilyInstance? instance=null) =>Length(symbol,WidthNames,new[]{"DOOR_WIDTH","WINDOW_WIDTH"})??Length(instance,WidthNames,new[]{"DOOR_WIDTH","WINDOW_WIDTH"});
+ public double? Height(FamilySymbol symbol,FamilyInstance? instance=null) =>Length(symbol,HeightNames,new[]{"DOOR_HEIGHT","WINDOW_HEIGHT"})??Length(instance,HeightNames,new[]{"DOOR_HEIGHT","WINDOW_HEIGHT"});
+ public double? RoughWidth(FamilySymbol symbol,FamilyInstance? instance=null) =>Length(symbol,RoughWidthNames,RoughWidthBips,true)??Length(instance,RoughWidthNames,RoughWidthBips,true);
+ public double? RoughHeight(FamilySymbol symbol,FamilyInstance? instance=null) =>Length(symbol,RoughHeightNames,RoughHeightBips,true)??Length(instance,RoughHeightNames,RoughHeightBips,true);
  /// <summary>
  /// Returns the first positive double found, in internal units, or null. With builtinFirst,
  /// built-in parameters are tried before names, and a normalized name match over all parameters is
