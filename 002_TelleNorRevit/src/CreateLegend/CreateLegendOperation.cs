@@ -22,8 +22,8 @@ using Units = TelleNor.Core.Geometry.Units;
 namespace TelleNor.Revit.CreateLegend;
 
 /// <summary>
-/// Live Create Legend pass. Order: create or reuse the legend view and
-/// activate it -> resolve the card / marker base families -> seed (copy +
+/// Live Create Legend pass. Order: resolve the card / marker base families ->
+/// create or reuse the legend view and activate it -> seed (copy +
 /// styles from the preview RVT) -> placement transaction (each Item: copy,
 /// type swap, snap, optional plan pair, per-row long reference line) ->
 /// dimensions transaction -> card series -> marker series -> ONE selection at
@@ -149,28 +149,6 @@ public sealed class CreateLegendOperation
         SeedDocumentSession? OpenSeedSession() =>
             SeedDocumentSession.Open(Doc.Application, _services.SeedPath, _services.QuietDialogs);
 
-        // Legend view setup BEFORE the seed: the seed copy and the FL - Style
-        // import land into the final legend view.
-        View legend;
-        try
-        {
-            var (view, action) = new LegendViewFactory(Doc)
-                .CreateOrReuse(request, activeView, OpenSeedSession);
-            legend = view;
-            _result.LegendAction = action.ToString();
-            _result.LegendViewName = legend.Name;
-            _services.Log.Step("legend_view", action + " " + legend.Name);
-        }
-        catch (Exception caught) when (caught is InvalidOperationException or ApplicationException or IOException)
-        {
-            _services.Log.Error("legend_view", caught);
-            _result.FatalCode = "legend_view_failed";
-            _result.FatalStep = "Create / Reuse Legend View";
-            return _result;
-        }
-
-        _services.ActivateView(legend);
-
         // The card-base family the per-row "FL - Card Base" generic annotations
         // host on. Resolved BEFORE the placement phase so a missing template
         // fails fast and loud.
@@ -216,6 +194,28 @@ public sealed class CreateLegendOperation
                 return _result;
             }
         }
+
+        // Legend view setup BEFORE the seed: the seed copy and the FL - Style
+        // import land into the final legend view.
+        View legend;
+        try
+        {
+            var (view, action) = new LegendViewFactory(Doc)
+                .CreateOrReuse(request, activeView, OpenSeedSession);
+            legend = view;
+            _result.LegendAction = action.ToString();
+            _result.LegendViewName = legend.Name;
+            _services.Log.Step("legend_view", action + " " + legend.Name);
+        }
+        catch (Exception caught) when (caught is InvalidOperationException or ApplicationException or IOException)
+        {
+            _services.Log.Error("legend_view", caught);
+            _result.FatalCode = "legend_view_failed";
+            _result.FatalStep = "Create / Reuse Legend View";
+            return _result;
+        }
+
+        _services.ActivateView(legend);
 
         // Seed: copy + styles.
         try
