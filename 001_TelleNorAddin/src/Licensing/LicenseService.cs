@@ -225,9 +225,10 @@ public static class LicenseService
                 .OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
             guid = key?.GetValue("MachineGuid") as string ?? "";
         }
-        catch (Exception ex) when (ex is SecurityException or UnauthorizedAccessException or IOException)
+        catch (Exception ex) when (ex is SecurityException or UnauthorizedAccessException or IOException or PlatformNotSupportedException)
         {
-            // Missing MachineGuid: the combination still stays stable across starts.
+            // Missing MachineGuid (or no registry on this platform): the combination still stays stable
+            // across starts.
         }
 
         // An empty guid still hashes, so the binding then rests on the machine name alone.

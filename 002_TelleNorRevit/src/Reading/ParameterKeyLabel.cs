@@ -9,7 +9,7 @@ namespace TelleNor.Revit.Reading;
 /// </summary>
 public static class ParameterKeyLabel
 {
-    public static (string Label, string Scope) Of(Document doc, string key)
+    public static (string Name, string Source) Of(Document doc, string key)
     {
         // Splitting into at most three parts keeps any colons inside the id part.
         string[] p = (key ?? "").Split(new[] { ':' }, 3);

@@ -4,9 +4,9 @@ using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Windows.Data;
 using BrandStrings = TelleNor.Addin.Localization.Strings;
-using Core = TelleNor.Core.Cards;
 namespace TelleNor.Addin.Windows.Common
 {
+    using Core = TelleNor.Core.Cards;
     /// <summary>
     /// Card style label for dropdowns: looks up a translation by kind and style
     /// slug ("title" uses the title style name) and falls back to the display name.
