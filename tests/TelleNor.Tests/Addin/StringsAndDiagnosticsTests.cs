@@ -19,6 +19,7 @@ public class StringsAndDiagnosticsTests
             Assert.Equal("no_such_key", Strings.Get("no_such_key"));
             Assert.Equal("The step \"Cards\" failed and was undone.", Strings.Format("fatal_phase_failed", "Cards"));
             Assert.Equal("Enter a legend name.", Strings.Format("req_LegendNameEmpty", "Mark"));
+            Assert.Equal("Legend \"L\" created with {1} items and {2} notices.", Strings.Format("create_short_notices", "L"));
             Assert.Equal("Grouping by {0} needs the Card information style.", Strings.Get("req_GroupedWithoutInfo"));
             Assert.Equal("D1: the card could not be placed.", Strings.FormatText(Strings.Get("msg_card_failed"), "D1"));
         }
@@ -26,6 +27,16 @@ public class StringsAndDiagnosticsTests
         {
             CultureInfo.CurrentUICulture = previous;
         }
+    }
+
+    [Fact]
+    public void RevitLanguageSetsTheUiCultureOnlyInsideTheScope()
+    {
+        var before = CultureInfo.CurrentUICulture;
+        using (Veltatro.Revit.VeltatroCulture.Apply(Autodesk.Revit.ApplicationServices.LanguageType.Brazilian_Portuguese))
+            Assert.Equal("pt-BR", CultureInfo.CurrentUICulture.Name);
+        Assert.Equal(before, CultureInfo.CurrentUICulture);
+        Assert.Equal("en-US", Veltatro.Revit.VeltatroCulture.For(Autodesk.Revit.ApplicationServices.LanguageType.Unknown).Name);
     }
 
     [Fact]
