@@ -38,6 +38,10 @@ namespace TelleNor.Addin.App
             viewModel.SaveSetupRequested += (id, setup) =>
                 store.SaveSetup(id, setup);
             var window = new MainWindow(viewModel);
+            if (previewHost is not null)
+            {
+                window.AttachPreview(previewHost, () => FieldRows(context, viewModel));
+            }
             viewModel.ModifySetupRequested += () => ModifySetupLauncher.Open(window,
                 viewModel, store, context, previewHost);
             return window;
@@ -48,7 +52,7 @@ namespace TelleNor.Addin.App
         /// is selected; an empty list means there is no item, the symbol id does not parse, or the
         /// element is gone.
         /// </summary>
-        private static IReadOnlyList<(string Name, string Value)> FieldRows(
+        internal static IReadOnlyList<(string Name, string Value)> FieldRows(
             RevitRunContext context, MainViewModel viewModel)
         {
             IReadOnlyList<LegendItemData> legend = viewModel.CurrentLegendItems;
@@ -167,7 +171,7 @@ namespace TelleNor.Addin.App
             {
                 return; // nothing to munge: the originals are already 2024
             }
-            ProductResourceLayout layout = RevitUiServices.Resources();
+            ProductResourceLayout layout = RevitUiServices.Resources(current);
             TempStepLog? log = null;
             foreach (string relative in new[]
             {
@@ -240,13 +244,14 @@ namespace TelleNor.Addin.App
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "TelleNor", "Resources");
 
-        public static ProductResourceLayout Resources()
+        /// <summary>The shipped resources as the running Revit release uses them.</summary>
+        public static ProductResourceLayout Resources(string revitYear)
         {
             string assemblyPath = Assembly.GetExecutingAssembly().Location;
             // Location can be empty for an assembly loaded from bytes, so the base directory is
             // the fallback.
             string? root = Path.GetDirectoryName(assemblyPath) ?? AppContext.BaseDirectory;
-            return new ProductResourceLayout(root, RevitYear, UserResourceCache);
+            return new ProductResourceLayout(root, revitYear, UserResourceCache);
         }
 
         public static TitleStyleCatalog Titles()
@@ -288,7 +293,7 @@ namespace TelleNor.Addin.App
 
         public static CreateLegendServices Create(UIApplication app, IStepLog log)
         {
-            ProductResourceLayout layout = Resources();
+            ProductResourceLayout layout = Resources(app.Application.VersionNumber);
             UIDocument uiDocument = app.ActiveUIDocument;
             return new CreateLegendServices
             {

@@ -19,6 +19,7 @@ using TelleNor.Core.Styles;
 using TelleNor.Revit.Compatibility;
 using TelleNor.Revit.Context;
 using TelleNor.Revit.Reading;
+using LegendItemQuery = TelleNor.Revit.Reading.LegendItemQuery;
 
 namespace TelleNor.Addin.Windows.Main;
 
@@ -564,7 +565,7 @@ public sealed class MainViewModel : ObservableObject
         // then groups left empty are dropped.
         if (!FilterEnabled) return Array.Empty<IReadOnlyList<FilterRule>>();
         return FilterGroups.Select(group => group.Conditions.Select(x => x.Rule()).Where(x => x != null)
-            .Cast<FilterRule>().ToArray()).Where(group => group.Count > 0).ToArray();
+            .Cast<FilterRule>().ToArray()).Where(group => group.Length > 0).ToArray();
     }
 
     public WindowState CaptureState() => new()

@@ -1,0 +1,56 @@
+using Autodesk.Revit.UI;
+using TelleNor.Addin.App;
+using TelleNor.Addin.Localization;
+using TelleNor.Addin.Logging;
+using TelleNor.Core.Diagnostics;
+using TelleNor.Core.Resources;
+using TelleNor.Revit.Preview;
+
+namespace TelleNor.Addin.Preview;
+
+/// <summary>
+/// The preview's seed session for one command: opened on first use on a temporary copy of the
+/// shipped seed, reopened when it was closed, shared by every window of the command.
+/// </summary>
+public sealed class PreviewSessionHost : IDisposable
+{
+    private readonly UIApplication _ui;
+    private PreviewSession? _session;
+
+    public PreviewSessionHost(UIApplication ui)
+    {
+        _ui = ui;
+        SeedPath = RevitUiServices.Resources(ui.Application.VersionNumber).Resolve(ProductResourceLayout.SeedRelative);
+    }
+
+    public string SeedPath { get; }
+    public IStepLog Log { get; } = new TempStepLog("Preview");
+    /// <summary>The controller whose live control shows the session's view.</summary>
+    public PreviewController? Owner { get; set; }
+
+    public SeedPreviewEngine Engine()
+    {
+        if (_session is { IsOpen: true }) return _session.Engine;
+        _session?.Dispose();
+        _session = PreviewSession.Open(_ui.Application, SeedPath, RevitUiServices.QuietDialogs(_ui), Texts(), RevitUiServices.Titles(),
+            key => RevitUiServices.CardLabel(key) ?? key, Log,
+            RevitUiServices.Resources(_ui.Application.VersionNumber).Resolve(ProductResourceLayout.MarkerFamilyRelative));
+        return _session.Engine;
+    }
+
+    private static PreviewTexts Texts() => new()
+    {
+        ResourceIncomplete = what => Strings.Format("preview_resource_incomplete", what),
+        HostedInstance = (name, mark) => Strings.Format("preview_hosted_instance", name, mark),
+        CategoryLabel = category => Strings.Get("category_" + category.ToLowerInvariant()),
+        Problem = Strings.Get,
+        DimensionLabel = Strings.Get,
+    };
+
+    public void Dispose()
+    {
+        Owner?.ReleaseControl(false);
+        _session?.Dispose();
+        _session = null;
+    }
+}
