@@ -25,8 +25,10 @@ public sealed class PreviewSessionHost : IDisposable
 
     public string SeedPath { get; }
     public IStepLog Log { get; } = new TempStepLog("Preview");
+    private object? _owner;
+
     /// <summary>The controller whose live control shows the session's view.</summary>
-    public PreviewController? Owner { get; set; }
+    public PreviewController? Owner { get => _owner as PreviewController; set => _owner = value; }
 
     public SeedPreviewEngine Engine()
     {
@@ -49,8 +51,12 @@ public sealed class PreviewSessionHost : IDisposable
 
     public void Dispose()
     {
-        Owner?.ReleaseControl(false);
+        if (_owner is not null) ReleaseOwner();
         _session?.Dispose();
         _session = null;
     }
+
+    // Kept apart so a host without a live control never loads the WPF controller.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void ReleaseOwner() => Owner?.ReleaseControl(false);
 }
