@@ -41,7 +41,8 @@ public static class DiagnosticsExporter
                 "Licence " + status.State + " / " + status.Reason + ", plan " + (status.Claims?.Plan ?? "-")
                     + ", reference " + DiagnosticsRules.LicenseReference(status.Claims?.Subject ?? ""),
                 "Exported " + DateTimeOffset.Now.ToString("u", CultureInfo.InvariantCulture));
-            using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
+            // A second export in the same minute replaces the first.
+            using (var zip = new ZipArchive(File.Create(path), ZipArchiveMode.Create))
             {
                 Add(zip, "facts.txt", summary);
                 foreach (var log in selected) Add(zip, "logs/" + Path.GetFileName(log), File.ReadAllText(log));

@@ -9,6 +9,7 @@ using TelleNor.Tests.Licensing;
 
 namespace TelleNor.Tests.Addin;
 
+[Collection("Diagnostics zip")]
 public class LicenseViewModelTests
 {
     private static LicenseViewModel Open(RunningServer server, HttpClient http, string? autodeskUser) =>

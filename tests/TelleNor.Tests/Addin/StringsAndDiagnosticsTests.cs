@@ -6,6 +6,7 @@ using TelleNor.Addin.Logging;
 
 namespace TelleNor.Tests.Addin;
 
+[Collection("Diagnostics zip")]
 public class StringsAndDiagnosticsTests
 {
     [Fact]
@@ -56,6 +57,5 @@ public class StringsAndDiagnosticsTests
         var log = zip.Entries.Where(e => e.FullName.StartsWith("logs/DiagnosticsTest_", StringComparison.Ordinal))
             .Select(e => new StreamReader(e.Open()).ReadToEnd()).Single(t => t.Contains("license.activate"));
         Assert.Contains("key [license key] for [e-mail]", log);
-        File.Delete(path!);
     }
 }
