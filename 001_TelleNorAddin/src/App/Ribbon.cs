@@ -4,27 +4,28 @@ using TelleNor.Addin.Commands;
 using TelleNor.Addin.Localization;
 using Veltatro.Revit;
 
-namespace TelleNor.Addin.App;
-
-/// <summary>The product's panel on the shared Veltatro tab, with one button per command.</summary>
-public sealed class Ribbon
+namespace TelleNor.Addin.App
 {
-    public const string PanelName = "TelleNor";
-
-    public void Create(UIControlledApplication application)
+    /// <summary>The product's panel on the shared Veltatro tab, with one button per command.</summary>
+    public sealed class Ribbon
     {
-        var panel = VeltatroRibbon.ProductPanel(application, PanelName);
-        var assembly = Assembly.GetExecutingAssembly().Location;
-        foreach (var (name, command) in new[]
+        public const string PanelName = "TelleNor";
+
+        public void Create(UIControlledApplication application)
         {
-            ("create_legend", typeof(CreateLegendCommand)), ("license", typeof(LicenseCommand)),
-            ("about", typeof(AboutCommand)), ("help", typeof(HelpCommand)),
-        })
-        {
-            panel.AddItem(new PushButtonData("TelleNor." + name, Strings.Get("ribbon_" + name), assembly, command.FullName)
+            RibbonPanel panel = VeltatroRibbon.ProductPanel(application, PanelName);
+            string assembly = Assembly.GetExecutingAssembly().Location;
+            foreach ((string name, Type command) in new[]
             {
-                ToolTip = Strings.Get("ribbon_" + name + "_tip"),
-            });
+                ("create_legend", typeof(CreateLegendCommand)), ("license", typeof(LicenseCommand)),
+                ("about", typeof(AboutCommand)), ("help", typeof(HelpCommand)),
+            })
+            {
+                panel.AddItem(new PushButtonData("TelleNor." + name, Strings.Get("ribbon_" + name), assembly, command.FullName)
+                {
+                    ToolTip = Strings.Get("ribbon_" + name + "_tip"),
+                });
+            }
         }
     }
 }
