@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using static TelleNor.Licensing.JsonFields;
 
 namespace TelleNor.Licensing.Activation
 {
@@ -103,17 +104,6 @@ namespace TelleNor.Licensing.Activation
                 return (false, new LicenseApiResult { Error = "server" });
             }
         }
-
-        private static string Text(JsonElement root, string name)
-            => root.ValueKind == JsonValueKind.Object && root.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String
-                ? v.GetString() : null;
-
-        private static bool Flag(JsonElement root, string name)
-            => root.ValueKind == JsonValueKind.Object && root.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.True;
-
-        private static int? Number(JsonElement root, string name)
-            => root.ValueKind == JsonValueKind.Object && root.TryGetProperty(name, out var v) && v.TryGetInt32(out var n)
-                ? n : (int?)null;
     }
 
     /// <summary>

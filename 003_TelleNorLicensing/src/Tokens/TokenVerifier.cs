@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Text.Json;
+using static TelleNor.Licensing.JsonFields;
 
 namespace TelleNor.Licensing.Tokens
 {
@@ -139,13 +140,5 @@ namespace TelleNor.Licensing.Tokens
                 return new TokenVerification(TokenFailure.Malformed);
             }
         }
-
-        private static string Text(JsonElement root, string name)
-            => root.ValueKind == JsonValueKind.Object && root.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String
-                ? v.GetString() : null;
-
-        private static DateTimeOffset? Date(JsonElement root, string name)
-            => root.ValueKind == JsonValueKind.Object && root.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number
-                ? DateTimeOffset.FromUnixTimeSeconds(v.GetInt64()) : (DateTimeOffset?)null;
     }
 }

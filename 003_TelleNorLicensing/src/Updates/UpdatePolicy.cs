@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text.Json;
 using TelleNor.Licensing.Policy;
 using TelleNor.Licensing.Tokens;
+using static TelleNor.Licensing.JsonFields;
 
 namespace TelleNor.Licensing.Updates
 {
@@ -139,10 +140,6 @@ namespace TelleNor.Licensing.Updates
                 return null;
             }
         }
-
-        private static string Text(JsonElement root, string name)
-            => root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String
-                ? value.GetString() : null;
 
         /// <summary>Versão aceita "0.2.1", "0.2.1+painel" ou "0.2.1-beta.1": compara só major.minor.patch.</summary>
         public static Version ParseVersion(string text)
