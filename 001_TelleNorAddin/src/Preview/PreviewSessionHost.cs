@@ -15,12 +15,14 @@ namespace TelleNor.Addin.Preview;
 public sealed class PreviewSessionHost : IDisposable
 {
     private readonly UIApplication _ui;
+    private readonly ProductResourceLayout _resources;
     private PreviewSession? _session;
 
     public PreviewSessionHost(UIApplication ui)
     {
         _ui = ui;
-        SeedPath = RevitUiServices.Resources(ui.Application.VersionNumber).Resolve(ProductResourceLayout.SeedRelative);
+        _resources = RevitUiServices.Resources(ui.Application.VersionNumber);
+        SeedPath = _resources.Resolve(ProductResourceLayout.SeedRelative);
     }
 
     public string SeedPath { get; }
@@ -36,7 +38,7 @@ public sealed class PreviewSessionHost : IDisposable
         _session?.Dispose();
         _session = PreviewSession.Open(_ui.Application, SeedPath, RevitUiServices.QuietDialogs(_ui), Texts(), RevitUiServices.Titles(),
             key => RevitUiServices.CardLabel(key) ?? key, Log,
-            RevitUiServices.Resources(_ui.Application.VersionNumber).Resolve(ProductResourceLayout.MarkerFamilyRelative));
+            _resources.Resolve(ProductResourceLayout.MarkerFamilyRelative));
         return _session.Engine;
     }
 
